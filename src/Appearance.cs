@@ -119,7 +119,7 @@ sealed class Appearance : IDisposable
             if (glow && material.HasProperty("_EmissionColor"))
             {
                 material.EnableKeyword("_EMISSION");
-                material.SetColor("_EmissionColor", color * 1.7f);
+                material.SetColor("_EmissionColor", (Color)color * 1.7f);
             }
             materials[i] = material;
         }
