@@ -36,9 +36,8 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        internal PluginInfo(BepInPlugin metadata, string location) => (Metadata, Location) = (metadata, location);
+        internal PluginInfo(string location) => Location = location;
 
-        public BepInPlugin Metadata { get; }
         // The plug-in's DLL.
         public string Location { get; }
     }
@@ -48,7 +47,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("No BepInPlugin attribute.");
-            Info = new PluginInfo(metadata, GetType().Assembly.Location);
+            Info = new PluginInfo(GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }

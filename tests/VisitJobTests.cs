@@ -96,7 +96,7 @@ public class VisitJobTests
     }
 
     [Fact]
-    public void Leaving_the_level_or_a_new_master_resets_and_destroying_the_plugin_destroys_its_objects()
+    public void Leaving_the_level_a_new_master_or_leaving_the_room_resets_and_destroying_the_plugin_destroys_its_objects()
     {
         using var game = Host.Start(2, true, "[Encounter]\nFirstVisitSeconds = 2\n");
         game.RunUntil("shown", 1);
@@ -108,6 +108,8 @@ public class VisitJobTests
         PhotonNetwork.MasterClient = game.Clients[1].Player;
         float handed = game.Now;
         Assert.InRange(game.RunUntil("shown", 2)!.At - handed, 1.99f, 2.05f);
+        PhotonNetwork.CurrentRoom = null;
+        Assert.NotNull(game.RunUntil("hidden", 2, .02f));
 
         game.DestroyPlugins();
         Assert.All(game.Clients, client => Assert.DoesNotContain(client.Made, item => item));
