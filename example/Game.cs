@@ -98,8 +98,9 @@ public sealed class Game : IDisposable
     // Runs until a client reports what, or gives null after limit seconds.
     public Sight? RunUntil(string what, int? client = null, float limit = 300f)
     {
-        for (int seen = Seen.Count, left = (int)(limit / Frame); left > 0; left--)
+        for (int left = (int)(limit / Frame); left > 0; left--)
         {
+            int seen = Seen.Count;
             Step();
             if (Seen.Skip(seen).FirstOrDefault(sight => sight.What == what && (client is null || sight.Client == client)) is { } found)
                 return found;
@@ -136,7 +137,8 @@ public sealed class Game : IDisposable
     {
         var root = client.Root;
         bool shown = root && root!.gameObject.activeSelf;
-        if (shown)
+        // Reported when it appears, then once a second.
+        if (shown && (!client.shown || Now >= client.nextClosing))
         {
             // The pursued player is the one the figure faces most.
             var pursued = Clients.OrderByDescending(other =>
@@ -144,12 +146,11 @@ public sealed class Game : IDisposable
             float distance = Vector3.Distance(root!.position, pursued.Avatar.transform.position);
             if (!client.shown)
                 Note(client, "shown", distance, $"figure shown at {root.position}, {distance:F1} m from player {pursued.Number}");
-            else if (Now >= client.nextClosing)
+            else
                 Note(client, "closing", distance, $"closing in: {distance:F1} m from player {pursued.Number}");
-            if (!client.shown || Now >= client.nextClosing)
-                client.nextClosing = Now + 1f;
+            client.nextClosing = Now + 1f;
         }
-        else if (client.shown)
+        else if (!shown && client.shown)
             Note(client, "hidden", 0, "figure hidden");
         client.shown = shown;
 
