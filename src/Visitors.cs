@@ -2,8 +2,6 @@ using Photon.Pun;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
 
