@@ -200,7 +200,7 @@ sealed class Appearance : IDisposable
         float rise = scaring ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(sinceScare / .15f)) : 0;
         // Sinks and shrinks to 15% between 1.34 s and 1.72 s, ending as the host's scare stage
         // ends.
-        float gone = scaring ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.34f, 1.72f, sinceScare)) : 0;
+        float gone = scaring ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.34f, Visit.ScareSeconds, sinceScare)) : 0;
         figure.localPosition = new Vector3(0, .027f * gait - .14f * rise - 1.2f * gone, .12f * rise - .52f * gone);
         figure.localScale = Vector3.one * (1 - .85f * gone);
         parts["mask"].localRotation = Quaternion.Euler(-11f * rise, 4f * look, -5f * rise);

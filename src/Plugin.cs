@@ -155,7 +155,7 @@ public sealed class Plugin : BaseUnityPlugin
         else
         {
             // 1.72 s is also where Pose finishes sinking the figure away.
-            if (now - stageStart >= 1.72f)
+            if (now - stageStart >= Visit.ScareSeconds)
             {
                 Finish(now, true);
                 return;
