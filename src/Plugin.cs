@@ -200,8 +200,8 @@ public sealed class Plugin : BaseUnityPlugin
             data[6] is not Vector3 packetPosition || data[7] is not float packetFacing ||
             data[8] is not int victim || data[9] is not float elapsedInput)
             return;
-        int served = PhotonNetwork.ServerTimestamp;
-        if (!Visit.AcceptSnapshot(message.Sender, master, packetLevel, level, sentAt, served, enteredAt,
+        int serverNow = PhotonNetwork.ServerTimestamp;
+        if (!Visit.AcceptSnapshot(message.Sender, master, packetLevel, level, sentAt, serverNow, enteredAt,
             packetSequence, lastSequence))
             return;
         if (!Finite(packetPosition.x) || !Finite(packetPosition.y) || !Finite(packetPosition.z) ||
@@ -222,7 +222,7 @@ public sealed class Plugin : BaseUnityPlugin
         position = packetPosition;
         facing = packetFacing;
         // Client time and network latency advance after the server wrote this sample.
-        float elapsed = elapsedInput + Mathf.Max(0, served - sentAt) * .001f;
+        float elapsed = elapsedInput + Mathf.Max(0, serverNow - sentAt) * .001f;
         stageStart = Time.time - elapsed;
         if (changed)
             art!.Place(position, facing, true);

@@ -79,7 +79,7 @@ internal sealed class Pursuit
         for (int i = 0; i < NavMesh.GetSettingsCount(); i++)
         {
             filter = new NavMeshQueryFilter { agentTypeID = NavMesh.GetSettingsByIndex(i).agentTypeID, areaMask = NavMesh.AllAreas };
-            if (!NavMesh.SamplePosition(anchor, out NavMeshHit visitor, 3.2f, filter)) continue;
+            if (!NavMesh.SamplePosition(anchor, out NavMeshHit floor, 3.2f, filter)) continue;
             var away = -player.transform.forward;
             away.y = 0f;
             // A player facing straight up or down has no horizontal facing, so a fixed direction
@@ -95,13 +95,13 @@ internal sealed class Pursuit
                 // of clustering them, and the random spin of ±32.5 degrees varies the pattern
                 // between visits.
                 var direction = Quaternion.Euler(0f, spin + attempt * 137.5f, 0f) * away;
-                if (!NavMesh.SamplePosition(visitor.position + direction * distance, out NavMeshHit chosen, 3.5f, filter)) continue;
+                if (!NavMesh.SamplePosition(floor.position + direction * distance, out NavMeshHit chosen, 3.5f, filter)) continue;
                 // Rejects starts closer than about 4.9 m (24 = 4.9²) to the player.
                 if ((chosen.position - anchor).sqrMagnitude < 24f) continue;
-                if (Mathf.Abs(chosen.position.y - visitor.position.y) > 3.1f) continue;
+                if (Mathf.Abs(chosen.position.y - floor.position.y) > 3.1f) continue;
                 // The start is kept only if a complete route to the player's floor point exists,
                 // and that route becomes the first one followed.
-                if (!BuildRoute(chosen.position, visitor.position)) continue;
+                if (!BuildRoute(chosen.position, floor.position)) continue;
                 Position = chosen.position;
                 return true;
             }
@@ -139,10 +139,10 @@ internal sealed class Pursuit
             }
         }
 
-        Vector3 sense = goal - Position;
+        Vector3 toPlayer = goal - Position;
 
         // Walk along the route: slower while far away, faster once close.
-        float travel = Visit.ChaseSpeed(sense.magnitude) * Mathf.Min(dt, 0.15f);
+        float travel = Visit.ChaseSpeed(toPlayer.magnitude) * Mathf.Min(dt, 0.15f);
         Vector3 before = Position;
         // Leftover distance carries past reached corners, so one tick can cover several corners.
         while (travel > 0.0001f && nextCorner < corners.Length)
@@ -153,16 +153,16 @@ internal sealed class Pursuit
             else { Position += step * (travel / length); break; }
         }
         // Close to the player face the player; otherwise face the direction of travel.
-        Vector3 pace = sense.sqrMagnitude < 8f ? sense : Position - before;
+        Vector3 heading = toPlayer.sqrMagnitude < 8f ? toPlayer : Position - before;
         // Only horizontal motion counts, which avoids turning toward a zero or purely vertical
         // vector.
-        if (pace.x * pace.x + pace.z * pace.z > 1e-5f)
-            Facing = Mathf.MoveTowardsAngle(Facing, Mathf.Atan2(pace.x, pace.z) * Mathf.Rad2Deg, 360f * dt);
+        if (heading.x * heading.x + heading.z * heading.z > 1e-5f)
+            Facing = Mathf.MoveTowardsAngle(Facing, Mathf.Atan2(heading.x, heading.z) * Mathf.Rad2Deg, 360f * dt);
 
-        Vector3 toward = floorGoal - Position;
+        Vector3 toFloor = floorGoal - Position;
         CanScare = withoutRoute == 0f
             && Mathf.Abs(goal.y - floorGoal.y) < 2.2f
-            && Visit.WithinScare(sense.x, toward.y, sense.z)
+            && Visit.WithinScare(toPlayer.x, toFloor.y, toPlayer.z)
             && ClearSight(target, floorGoal);
         return true;
     }
