@@ -291,12 +291,6 @@ namespace UnityEngine
         public Color32(byte r, byte g, byte b, byte a) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
 
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-        public static implicit operator Color32(Color c)
-        {
-            static byte Byte(float v) => (byte)MathF.Round(Mathf.Clamp01(v) * 255);
-            return new(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
-        }
     }
 
     public struct Rect
@@ -462,15 +456,18 @@ namespace UnityEngine
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            if (offsetSamples < 0 || offsetSamples * channels + data.Length > this.data.Length)
+            if (!Fits(data, offsetSamples))
                 return false;
             data.CopyTo(this.data, offsetSamples * channels);
             return true;
         }
 
+        private bool Fits(float[] data, int offsetSamples) =>
+            offsetSamples >= 0 && offsetSamples * channels + data.Length <= this.data.Length;
+
         public bool GetData(float[] data, int offsetSamples)
         {
-            if (offsetSamples < 0 || offsetSamples * channels + data.Length > this.data.Length)
+            if (!Fits(data, offsetSamples))
                 return false;
             Array.Copy(this.data, offsetSamples * channels, data, 0, data.Length);
             return true;
