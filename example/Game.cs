@@ -111,7 +111,6 @@ public sealed class Game : IDisposable
     public void Step()
     {
         frames++;
-        Time.deltaTime = Frame;
         Time.time = Time.unscaledTime = frames * Frame;
         var running = Clients.Where(client => !client.Frozen).ToArray();
         foreach (var client in running)
